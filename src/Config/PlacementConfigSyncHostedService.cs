@@ -92,6 +92,144 @@ internal sealed partial class PlacementConfigSyncHostedService : BackgroundServi
     }
 
     /// <summary>
+    /// Syncs on each routing snapshot change; a sync that failed runs again after
+    /// ConfigSyncRetryDelay.
+    /// </summary>
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        if (!_options.Enabled || !_options.EnableDynamicConfigSync)
+            return;
+
+        try
+        {
+            var retry = false;
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                if (retry)
+                {
+                    await Task.Delay(_options.ConfigSyncRetryDelay, stoppingToken).ConfigureAwait(false);
+                    // The retry covers any change signalled meanwhile.
+                    _snapshotStore.SyncSignals.TryRead(out _);
+                }
+                else
+                {
+                    await _snapshotStore.SyncSignals.ReadAsync(stoppingToken).ConfigureAwait(false);
+                }
+
+                retry = !await SyncAsync(stoppingToken).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+        {
+        }
+    }
+
+    /// <summary>
+    /// One pass over the snapshot. Returns false when any placement failed and the pass must run
+    /// again.
+    /// </summary>
+    private async Task<bool> SyncAsync(CancellationToken ct)
+    {
+        await _syncLock.WaitAsync(ct).ConfigureAwait(false);
+        try
+        {
+            var succeeded = true;
+            var wanted = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var placement in _snapshotStore.GetPlacements())
+            {
+                if (!ShouldSyncPlacement(placement, _options.DefaultPlacementId))
+                    continue;
+
+                wanted.Add(placement.PlacementId);
+                if (IsStaticPlacement(placement.PlacementId) ||
+                    (_syncedKvVersions.TryGetValue(placement.PlacementId, out var synced) &&
+                        synced == placement.ConnectionVersion) ||
+                    (_missingKvVersions.TryGetValue(placement.PlacementId, out var missing) &&
+                        missing == placement.ConnectionVersion))
+                {
+                    continue;
+                }
+
+                try
+                {
+                    succeeded &= await SyncPlacementAsync(placement, ct).ConfigureAwait(false);
+                }
+                catch (Exception exception) when (!ct.IsCancellationRequested)
+                {
+                    _logger.LogError(
+                        exception,
+                        "Не удалось синхронизировать конфигурацию размещения {PlacementId}",
+                        placement.PlacementId);
+                    succeeded = false;
+                }
+            }
+
+            foreach (var placementId in _syncedKvVersions.Keys.Where(id => !wanted.Contains(id)).ToArray())
+            {
+                _registry.TryRemovePlacement(placementId);
+                _secretProtectorResolver.Remove(placementId);
+                _syncedKvVersions.Remove(placementId);
+                _logger.LogInformation("Размещение {PlacementId} убрано: его больше нет в снимке для сервиса", placementId);
+            }
+
+            return succeeded;
+        }
+        finally
+        {
+            _syncLock.Release();
+        }
+    }
+
+    private async Task<bool> SyncPlacementAsync(PlacementRecord placement, CancellationToken ct)
+    {
+        var placementId = placement.PlacementId;
+        var config = await _configClient
+            .GetConfigAsync(placementId, _options.ServiceName, ct)
+            .ConfigureAwait(false);
+        if (config is null)
+        {
+            _logger.LogWarning(
+                "tenant-ops не нашёл конфигурацию размещения {PlacementId} для сервиса {ServiceName}",
+                placementId,
+                _options.ServiceName);
+            _missingKvVersions[placementId] = placement.ConnectionVersion;
+            return true;
+        }
+
+        // A null section makes the placement plain.
+        _secretProtectorResolver.Upsert(placementId, config.ConnectionVersion, config.SecretProtection!);
+        _registry.TryUpsertPlacementConnection(
+            placementId,
+            config.ConnectionVersion,
+            config.ToConnectionOptions(),
+            out var dataSourceChanged);
+
+        if (dataSourceChanged || _registry.GetReadiness(placementId) != PlacementSchemaReadiness.Ready)
+        {
+            var result = _migrationHandler is null
+                ? await _migrationRunner.MigratePlacementAsync(placementId, ct).ConfigureAwait(false)
+                : await _migrationRunner
+                    .MigratePlacementAsync(placementId, _migrationHandler.MigrateAsync, ct)
+                    .ConfigureAwait(false);
+            if (!result.Succeeded)
+                return false;
+        }
+
+        foreach (var listener in _listeners)
+        {
+            await listener.OnConfigAppliedAsync(config, ct).ConfigureAwait(false);
+        }
+
+        _syncedKvVersions[placementId] = placement.ConnectionVersion;
+        _missingKvVersions.Remove(placementId);
+        _logger.LogInformation(
+            "Конфигурация размещения {PlacementId} применена (версия {ConnectionVersion})",
+            placementId,
+            config.ConnectionVersion);
+        return true;
+    }
+
+    /// <summary>
     /// Отбирает размещения, относящиеся к этому сервису и отличные от
     /// fallback-размещения.
     /// </summary>

@@ -59,7 +59,7 @@ internal sealed class MultiDbOutboxDataSourceProvider
     {
         return _registry
             .GetReadyOutboxEntries()
-            .Select(x => new OutboxPlacementDataSource(x.PlacementId, x.DataSource, x.OwnsDataSource))
+            .Select(x => new OutboxPlacementDataSource(x.PlacementId, x.DataSource, x.EnableFastPath))
             .ToArray();
     }
 
