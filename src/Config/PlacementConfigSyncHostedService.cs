@@ -166,8 +166,8 @@ internal sealed partial class PlacementConfigSyncHostedService : BackgroundServi
 
             foreach (var placementId in _syncedKvVersions.Keys.Where(id => !wanted.Contains(id)).ToArray())
             {
-                _registry.TryRemovePlacement(placementId);
                 _secretProtectorResolver.Remove(placementId);
+                _registry.TryRemovePlacement(placementId);
                 _syncedKvVersions.Remove(placementId);
                 _logger.LogInformation("Размещение {PlacementId} убрано: его больше нет в снимке для сервиса", placementId);
             }

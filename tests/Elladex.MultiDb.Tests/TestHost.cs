@@ -9,6 +9,9 @@ using NATS.Client.KeyValueStore;
 using NATS.Net;
 using Npgsql;
 
+// Every tenant-ops stand-in answers on one NATS subject, so tests that start one must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Elladex.MultiDb.Tests;
 
 /// <summary>
