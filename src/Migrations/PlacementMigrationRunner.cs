@@ -49,8 +49,8 @@ internal sealed class PlacementMigrationRunner : IPlacementMigrationRunner
 
     /// <summary>
     /// Holds the lock for (ServiceName, placementId) while the action runs on the migration data
-    /// source. Success sets Ready; an error sets Failed and comes back in the result. Cancellation
-    /// is thrown on.
+    /// source. Success sets Ready; an error sets Failed and comes back in the result. Either mark is
+    /// dropped when a newer connection was installed meanwhile. Cancellation is thrown on.
     /// </summary>
     public async Task<PlacementMigrationResult> MigratePlacementAsync(
         string placementId,
@@ -60,12 +60,14 @@ internal sealed class PlacementMigrationRunner : IPlacementMigrationRunner
         ArgumentException.ThrowIfNullOrWhiteSpace(placementId);
         ArgumentNullException.ThrowIfNull(migrateAction);
 
+        // Read before the pool, so a newer entry installed during the run is not marked by it.
+        _registry.TryGetConnectionVersion(placementId, out var connectionVersion);
         try
         {
             await using (await _migrationLock.TryAcquireAsync(_options.ServiceName, placementId, ct).ConfigureAwait(false))
             {
                 await migrateAction(placementId, _registry.GetDataSourceForMigration(placementId), ct).ConfigureAwait(false);
-                _registry.SetReadiness(placementId, PlacementSchemaReadiness.Ready);
+                _registry.SetReadiness(placementId, PlacementSchemaReadiness.Ready, connectionVersion: connectionVersion);
             }
 
             _logger.LogInformation("Миграция размещения {PlacementId} выполнена", placementId);
@@ -81,7 +83,7 @@ internal sealed class PlacementMigrationRunner : IPlacementMigrationRunner
             // A placement that is not registered has no readiness to mark.
             if (_registry.TryGetConnectionVersion(placementId, out _))
             {
-                _registry.SetReadiness(placementId, PlacementSchemaReadiness.Failed, exception);
+                _registry.SetReadiness(placementId, PlacementSchemaReadiness.Failed, exception, connectionVersion);
             }
 
             return new PlacementMigrationResult(placementId, Succeeded: false, exception);

@@ -10,7 +10,10 @@ public interface ITenantDataSourceRegistry
     NpgsqlDataSource GetDataSource(string placementId);
     NpgsqlDataSource GetDataSourceForMigration(string placementId);
     PlacementSchemaReadiness GetReadiness(string placementId);
-    void SetReadiness(string placementId, PlacementSchemaReadiness readiness, Exception? error = null);
+    /// <summary>
+    /// With connectionVersion, the write is dropped when the entry has since moved to another version.
+    /// </summary>
+    void SetReadiness(string placementId, PlacementSchemaReadiness readiness, Exception? error = null, long? connectionVersion = null);
     bool TryGetConnectionVersion(string placementId, out long connectionVersion);
     void UpsertPlacementConnection(string placementId, long connectionVersion, PlacementConnectionOptions connectionOptions);
     /// <summary>

@@ -53,7 +53,11 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
             ? entry.Readiness
             : PlacementSchemaReadiness.Pending;
 
-    public void SetReadiness(string placementId, PlacementSchemaReadiness readiness, Exception? error = null)
+    public void SetReadiness(
+        string placementId,
+        PlacementSchemaReadiness readiness,
+        Exception? error = null,
+        long? connectionVersion = null)
     {
         lock (_gate)
         {
@@ -66,6 +70,12 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
                     $"Размещение '{placementId}' не зарегистрировано в реестре подключений.",
                     tenantId: null,
                     placementId: placementId);
+            }
+
+            // A result for an older version was reached on pools that are no longer published.
+            if (connectionVersion is { } version && version != entry.ConnectionVersion)
+            {
+                return;
             }
 
             // Entries are immutable and replaced whole under _gate. Lock-free readers always see a
@@ -269,6 +279,16 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
         NpgsqlDataSource? oldMigrationDataSource;
         lock (_gate)
         {
+            // Dispose cleared the map meanwhile; the pools built above were never published.
+            if (_disposed)
+            {
+                newDataSource.Dispose();
+                if (!ReferenceEquals(newMigrationDataSource, newDataSource))
+                {
+                    newMigrationDataSource.Dispose();
+                }
+            }
+
             ObjectDisposedException.ThrowIf(_disposed, this);
             if (_entries.TryGetValue(placementId, out var latest))
             {

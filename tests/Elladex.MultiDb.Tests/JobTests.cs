@@ -120,6 +120,14 @@ public sealed class JobTests
         Assert.Equal([("default", "elladex_multidb"), ("p2", "elladex_multidb_second")], seen.Order());
         var registry = host.Get<ITenantDataSourceRegistry>();
         Assert.All(seen, s => Assert.Equal(PlacementSchemaReadiness.Ready, registry.GetReadiness(s.Item1)));
+
+        // A newer connection installed while the old pool migrates stays Pending for its own run.
+        await host.Get<IPlacementMigrationRunner>().MigratePlacementAsync("p2", (_, _, _) =>
+        {
+            registry.UpsertPlacementConnection("p2", 2, new() { ConnectionString = SecondConnectionString + ";Application Name=newer" });
+            return Task.CompletedTask;
+        });
+        Assert.Equal(PlacementSchemaReadiness.Pending, registry.GetReadiness("p2"));
     }
 
     [Fact]
