@@ -1,5 +1,3 @@
-using Elladex.MultiDb.Config;
-
 namespace Elladex.MultiDb.Config;
 
 /// <summary>

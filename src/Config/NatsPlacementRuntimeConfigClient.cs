@@ -1,5 +1,3 @@
-using Elladex.MultiDb;
-using Elladex.MultiDb.Config;
 using Microsoft.Extensions.Options;
 using Elladex.Messaging.TenantOps;
 using Elladex.Messaging.TenantOps.Requests;

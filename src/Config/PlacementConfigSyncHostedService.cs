@@ -1,5 +1,3 @@
-using Elladex.MultiDb;
-using Elladex.MultiDb.Config;
 using Elladex.MultiDb.Contracts;
 using Elladex.MultiDb.Migrations;
 using Elladex.MultiDb.Pools;

@@ -1,6 +1,3 @@
-using Elladex.MultiDb;
-using Elladex.MultiDb.Config;
-
 namespace Elladex.MultiDb.Config;
 
 /// <summary>

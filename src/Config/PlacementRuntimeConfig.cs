@@ -1,5 +1,3 @@
-using Elladex.MultiDb;
-using Elladex.MultiDb.Config;
 using Elladex.SecretProtection;
 using Elladex.Messaging.TenantOps.Requests;
 
