@@ -150,8 +150,7 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
             (entries ??= []).Add((placementId, entry.DataSource, entry.EnableOutboxFastPath));
         }
 
-        return (IReadOnlyCollection<(string PlacementId, NpgsqlDataSource DataSource, bool EnableFastPath)>?)entries
-            ?? [];
+        return entries ?? [];
     }
 
     internal IReadOnlyCollection<string> GetReadyPlacementIds()

@@ -160,9 +160,8 @@ internal sealed class RoutingSnapshotStore(
         var companies = new Dictionary<Guid, CompanyRouteRecord>();
         RoutingSnapshotMeta? meta = null;
 
-        foreach (var entry in entries)
+        foreach (var (storeKey, payload) in entries)
         {
-            var (storeKey, payload) = entry;
             // For duplicate IDs the later entry wins, because records are indexed by the ID inside
             // the payload.
             ApplyParsedPut(storeKey, payload.AsSpan(), placements, companies, ref meta);
