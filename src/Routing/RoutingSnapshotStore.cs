@@ -66,9 +66,9 @@ internal sealed class RoutingSnapshotStore(
     public string ResolvePlacementId(Guid? companyId, bool forWrite = false)
     {
         // Миграционный слой: принудительный плейсмент
-        var ovr = _tenantAccessor.CurrentPlacementOverride;
-        if (!string.IsNullOrWhiteSpace(ovr))
-            return ovr;
+        var placementOverride = _tenantAccessor.CurrentPlacementOverride;
+        if (!string.IsNullOrWhiteSpace(placementOverride))
+            return placementOverride;
 
         // Существующая логика резолва из снимка маршрутизации
         if (!_options.Enabled)
