@@ -281,11 +281,7 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
             // Dispose cleared the map meanwhile; the pools built above were never published.
             if (_disposed)
             {
-                newDataSource.Dispose();
-                if (!ReferenceEquals(newMigrationDataSource, newDataSource))
-                {
-                    newMigrationDataSource.Dispose();
-                }
+                DisposePools(newDataSource, newMigrationDataSource);
             }
 
             ObjectDisposedException.ThrowIf(_disposed, this);
@@ -297,12 +293,7 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
                 {
                     // These pools were never published, so they are disposed at once instead of
                     // waiting out the grace period.
-                    newDataSource.Dispose();
-                    if (!ReferenceEquals(newMigrationDataSource, newDataSource))
-                    {
-                        newMigrationDataSource.Dispose();
-                    }
-
+                    DisposePools(newDataSource, newMigrationDataSource);
                     dataSourceChanged = false;
                     return false;
                 }
@@ -542,14 +533,23 @@ internal sealed class TenantDataSourceRegistry : ITenantDataSourceRegistry, IDis
             _disposed = true;
             foreach (var entry in _entries.Values)
             {
-                entry.DataSource.Dispose();
-                if (!ReferenceEquals(entry.MigrationDataSource, entry.DataSource))
-                {
-                    entry.MigrationDataSource.Dispose();
-                }
+                DisposePools(entry.DataSource, entry.MigrationDataSource);
             }
 
             _entries.Clear();
+        }
+    }
+
+    /// <summary>
+    /// Disposes a placement's pools at once; a migration pool that is the main pool object is
+    /// disposed only once.
+    /// </summary>
+    private static void DisposePools(NpgsqlDataSource dataSource, NpgsqlDataSource migrationDataSource)
+    {
+        dataSource.Dispose();
+        if (!ReferenceEquals(migrationDataSource, dataSource))
+        {
+            migrationDataSource.Dispose();
         }
     }
 
